@@ -10,6 +10,8 @@ namespace Evsavel.Android.Common
 {
     public partial class UpdateManager : UpdateManagerBase
     {
+        readonly Activity _currentActivity;
+
         public UpdateManager(Activity currentActivity, string updateInfoUrl)
             : base(updateInfoUrl)
         {
