@@ -36,6 +36,13 @@ namespace Evsavel.Tests
             return (AlertDialog)activity.FragmentManager.FindFragmentByTag("update_dialog")?.Dialog;
         }
 
+        void AssertOpened(string url)
+        {
+            var intent = Assert.Single(activity.StartedIntents);
+            Assert.Equal(Intent.ActionView, intent.Action);
+            Assert.Equal(url, intent.Data.ToString());
+        }
+
         [Fact]
         public async Task OptionalUpdate_ShowsTwoButtons_LaterRunsCallback_UpdateRunsCallbackAndOpensStore()
         {
@@ -54,9 +61,7 @@ namespace Evsavel.Tests
 
             dialog.GetButton(DialogButtonType.Negative).PerformClick();
             Assert.Equal(2, callbacks);
-            var intent = Assert.Single(activity.StartedIntents);
-            Assert.Equal(Intent.ActionView, intent.Action);
-            Assert.Equal(StoreUrl, intent.Data.ToString());
+            AssertOpened(StoreUrl);
         }
 
         [Theory]
@@ -72,9 +77,7 @@ namespace Evsavel.Tests
             dialog.GetButton(DialogButtonType.Negative).PerformClick();
 
             Assert.Equal(0, callbacks);
-            var intent = Assert.Single(activity.StartedIntents);
-            Assert.Equal(Intent.ActionView, intent.Action);
-            Assert.Equal(url, intent.Data.ToString());
+            AssertOpened(url);
         }
 
         [Fact]
