@@ -87,7 +87,6 @@ namespace Android.App
         {
             Activity = transaction.Manager.Activity;
             Dialog = OnCreateDialog(null);
-            Dialog.Show();
             transaction.Manager.Add(tag, this);
         }
 
@@ -99,12 +98,6 @@ namespace Android.App
 
     public class Dialog
     {
-        public bool IsShowing { get; private set; }
-
-        public void Show()
-        {
-            IsShowing = true;
-        }
     }
 
     public class AlertDialog : Dialog
