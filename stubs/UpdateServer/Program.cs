@@ -2,7 +2,6 @@
 // UpdateInfo JSON that UpdateManagerBase reads, worked out from the version and settings.json beside it.
 // Usage: UpdateServer [port]
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -32,19 +31,8 @@ while (true)
         var updateType = version < settings.MinimumVersion ? UpdateType.Mandatory
             : version < settings.LatestVersion ? UpdateType.NotMandatory
             : UpdateType.None;
-        body = JsonConvert.SerializeObject(new UpdateInfo
-        {
-            MobileSiteUrl = settings.MobileSiteUrl,
-            LastVersionUrl = settings.LastVersionUrl,
-            CurrentVersion = new AppVersion
-            {
-                UpdateType = updateType,
-                IsEmergency = settings.IsEmergency,
-                TextEmergency = settings.TextEmergency,
-                TextUpdate = settings.TextUpdate,
-                Btn = settings.Btn
-            }
-        });
+        settings.UpdateInfo.CurrentVersion.UpdateType = updateType;
+        body = JsonConvert.SerializeObject(settings.UpdateInfo);
         context.Response.ContentType = "application/json";
         Console.WriteLine("{0} -> {1}", query, updateType);
     }
@@ -57,10 +45,5 @@ class Settings
 {
     public Version LatestVersion { get; set; }
     public Version MinimumVersion { get; set; }
-    public bool IsEmergency { get; set; }
-    public string TextEmergency { get; set; }
-    public string TextUpdate { get; set; }
-    public List<string> Btn { get; set; }
-    public string MobileSiteUrl { get; set; }
-    public string LastVersionUrl { get; set; }
+    public UpdateInfo UpdateInfo { get; set; }
 }
