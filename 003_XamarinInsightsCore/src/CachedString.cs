@@ -100,8 +100,8 @@ namespace Xamarin.InsightsCore
 
 			flushQueued = true;
 			Utilities.Delay (1000).ContinueWith (task => {
-				FlushToDisk(true);
 				flushQueued = false;
+				FlushToDisk(true);
 			});
 		}
 

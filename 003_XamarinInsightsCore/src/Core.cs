@@ -228,16 +228,17 @@ namespace Xamarin.InsightsCore
 			var crashResourceKey = GetResourceId ("xamPendingCrashReport", apiKey, ".note");
 			var crashStartupResourceKey = GetResourceId ("xamPendingStartupCrashReport", apiKey, ".note");
 
-			// EndsWith lets a listed name carry any prefix. The loop stops at the startup marker,
-			// so a plain marker listed after it goes unnoticed and is not deleted.
+			// EndsWith lets a listed name carry any prefix. The loop stops once both markers are
+			// seen, in either order.
 			foreach (var resourceKey in directoryListing) {
 				if (resourceKey.EndsWith (crashResourceKey))
 					pendingCrashReport = true;
 
-				if (resourceKey.EndsWith (crashStartupResourceKey)) {
+				if (resourceKey.EndsWith (crashStartupResourceKey))
 					pendingStartupCrashReport = true;
+
+				if (pendingCrashReport && pendingStartupCrashReport)
 					break;
-				}
 			}
 
 			// The callback gets true when a startup crash was found. Both markers are then
@@ -342,30 +343,30 @@ namespace Xamarin.InsightsCore
 					return communicationTask ?? Utilities.GetCompletedTask ();
 
 				communicationQueued = true;
+
+				// Queue up the communication task to happen
+				// (Could cause problems on android if we go < 0 secs)
+				communicationTask = Utilities.Delay (queueTime < 0 ? 5000 : queueTime).ContinueWith (task => {
+					var upstreamingTask = communicationWorker.QueueCommunication (WebApi.TakeJournal ());
+					// Blocks this continuation until the worker's attempt finishes. A failed attempt's
+					// journal goes back into WebApi's cache for a later upload.
+					CommunicationWorker.CommunicationResult result = upstreamingTask.Result;
+					if (result.Exception != null) {
+						Device.PlatformServices.LogDebug ("Could not post to webapi: " + result.Exception.Message);
+						Device.PlatformServices.LogWarning(TinyJson.Serialize(result.Exception, 0, TinyJson.JsonOptions.None));
+						WebApi.AddBlobsToCache (result.QueuedJournal);
+					}
+				}).ContinueWith (task => {
+					lock (communicationWorkerLock) {
+						communicationQueued = false;
+						communicationTask = null;
+					}
+				});
+
+				// The returned task is the reset continuation, so waiting on it covers the whole
+				// upload cycle.
+				return communicationTask;
 			}
-
-			// Queue up the communication task to happen
-			// (Could cause problems on android if we go < 0 secs)
-			communicationTask = Utilities.Delay (queueTime < 0 ? 5000 : queueTime).ContinueWith (task => {
-				var upstreamingTask = communicationWorker.QueueCommunication (WebApi.TakeJournal ());
-				// Blocks this continuation until the worker's attempt finishes. A failed attempt's
-				// journal goes back into WebApi's cache for a later upload.
-				CommunicationWorker.CommunicationResult result = upstreamingTask.Result;
-				if (result.Exception != null) {
-					Device.PlatformServices.LogDebug ("Could not post to webapi: " + result.Exception.Message);
-					Device.PlatformServices.LogWarning(TinyJson.Serialize(result.Exception, 0, TinyJson.JsonOptions.None));
-					WebApi.AddBlobsToCache (result.QueuedJournal);
-				}
-			}).ContinueWith (task => {
-				lock (communicationWorkerLock) {
-					communicationQueued = false;
-					communicationTask = null;
-				}
-			});
-
-			// The returned task is the reset continuation, so waiting on it covers the whole
-			// upload cycle.
-			return communicationTask;
 		}
 
 		Task GetLatestJournalAndBeginCommunication()

@@ -709,11 +709,12 @@ namespace Xamarin.InsightsCore {
 						if (read < 1) {
 							break;
 						} else {
+							Array.Resize (ref block, read);
 							buffer.Add (block);
 						}
 					}
 					if ((buffer.Count > 0)) {
-						bytes = new byte[buffer.Count * 10024];
+						bytes = new byte[bytesRead];
 						using (var memoryStream = new System.IO.MemoryStream (bytes)) {
 							foreach (var block in buffer) {
 								memoryStream.Write (block, 0, block.Length);
@@ -845,8 +846,9 @@ namespace Xamarin.InsightsCore {
 		
 		public override bool Equals (object obj)
 		{
-			// Two objects count as equal when their hash codes match.
-			return obj.GetHashCode () == GetHashCode ();
+			// Two blobs are equal when their endpoint, revision and data string match.
+			var other = obj as ApiBlob;
+			return other != null && other.Endpoint == Endpoint && other.ApiRevision == ApiRevision && other.DataString == DataString;
 		}
 		
 		public override string ToString ()
