@@ -2,7 +2,9 @@
  * Builds an alert that shows Text and a button that opens PackageUrl through a view intent. When
  * the update is not forced, it adds a second button that only runs the OnCheckAppUpdate callback.
  * The constructor stores every setting in properties that nothing outside the class can change,
- * and OnCreateDialog reads them when the dialog is built.
+ * and OnCreateDialog reads them when the dialog is built. When the system recreates the dialog
+ * (rotation, process restore), it uses the parameterless constructor, and OnCreateDialog takes
+ * the settings back from the saved state; the callback can't be saved and is not restored.
  */
 using System;
 using Android.App;
@@ -42,12 +44,29 @@ namespace Evsavel.Android.Common {
             ButtonsLabels = buttonsLabels;
         }
 
+        public UpdateDialogFragment() {
+        }
+
+        public override void OnSaveInstanceState(Bundle outState) {
+            base.OnSaveInstanceState(outState);
+            outState.PutString(nameof(PackageUrl), PackageUrl);
+            outState.PutBoolean(nameof(ForceUpdate), ForceUpdate);
+            outState.PutString(nameof(Text), Text);
+            outState.PutStringArray(nameof(ButtonsLabels), ButtonsLabels);
+        }
+
         /// <summary>
         /// Tworzenie okienka dialogowego
         /// </summary>
         /// <param name="savedInstanceState">Bundle obiekt, wymagany przez okna dialogowe</param>    
         /// <returns>Okienko dialogowe</returns>
         public override Dialog OnCreateDialog(Bundle savedInstanceState) {
+            if (savedInstanceState != null) {
+                PackageUrl = savedInstanceState.GetString(nameof(PackageUrl));
+                ForceUpdate = savedInstanceState.GetBoolean(nameof(ForceUpdate));
+                Text = savedInstanceState.GetString(nameof(Text));
+                ButtonsLabels = savedInstanceState.GetStringArray(nameof(ButtonsLabels));
+            }
             #region Ustawiamy tekst i przyciski na guziku
             var builder = new AlertDialog.Builder(Activity);
             builder.SetMessage(Text)

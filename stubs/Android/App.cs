@@ -1,5 +1,6 @@
 // Stand-in for the Android host's Android.App types: the members that Evsavel.Android.Common calls,
-// plus what a host (the example, the tests) needs to see the dialog, tap it and read what it opened.
+// plus what a host (the example, the tests) needs to see the dialog, tap it, read what it opened and
+// recreate it as on rotation.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -30,6 +31,15 @@ namespace Android.App
         {
             StartedIntents.Add(intent);
         }
+
+        /// <summary>
+        /// Recreates the activity's fragments as the system does on rotation: each one's state is saved, a new
+        /// one is made by its parameterless constructor and its dialog is built from the saved state.
+        /// </summary>
+        public void Recreate()
+        {
+            FragmentManager.Recreate();
+        }
     }
 
     public class FragmentManager
@@ -58,6 +68,17 @@ namespace Android.App
         {
             fragments[tag] = fragment;
         }
+
+        internal void Recreate()
+        {
+            foreach (var tag in new List<string>(fragments.Keys))
+            {
+                var outState = new Bundle();
+                fragments[tag].OnSaveInstanceState(outState);
+                var fragment = (DialogFragment)Activator.CreateInstance(fragments[tag].GetType());
+                fragment.Create(this, tag, outState);
+            }
+        }
     }
 
     public class FragmentTransaction
@@ -83,11 +104,20 @@ namespace Android.App
             return new Dialog();
         }
 
+        public virtual void OnSaveInstanceState(Bundle outState)
+        {
+        }
+
         public void Show(FragmentTransaction transaction, string tag)
         {
-            Activity = transaction.Manager.Activity;
-            Dialog = OnCreateDialog(null);
-            transaction.Manager.Add(tag, this);
+            Create(transaction.Manager, tag, null);
+        }
+
+        internal void Create(FragmentManager manager, string tag, Bundle savedInstanceState)
+        {
+            Activity = manager.Activity;
+            Dialog = OnCreateDialog(savedInstanceState);
+            manager.Add(tag, this);
         }
 
         public void StartActivity(Intent intent)

@@ -64,6 +64,20 @@ namespace Evsavel.Tests
             AssertOpened(StoreUrl);
         }
 
+        [Fact]
+        public async Task RecreatedDialog_KeepsItsTextButtonsAndStoreUrl()
+        {
+            using var server = new UpdateInfoServer(200, Json(1, false));
+            await CheckAsync(server.Url);
+            activity.Recreate();
+            var dialog = (AlertDialog)activity.FragmentManager.FindFragmentByTag("update_dialog").Dialog;
+
+            Assert.Equal("Update GalmeTro now", dialog.Message);
+            Assert.Equal("Later", dialog.GetButton(DialogButtonType.Positive).Text);
+            dialog.GetButton(DialogButtonType.Negative).PerformClick();
+            AssertOpened(StoreUrl);
+        }
+
         [Theory]
         [InlineData(2, false, "Update GalmeTro now", StoreUrl)]
         [InlineData(0, true, "GalmeTro is down", SiteUrl)]
