@@ -259,7 +259,7 @@ namespace Xamarin.InsightsCore {
 			
 			// BatteryLevel is a fraction, not a percentage: a level of 45 on a scale of 100 gives
 			// 0.45.
-			state.BatteryLevel = (float)level / (float)scale;
+			state.BatteryLevel = (float)level / scale;
 		}
 		
 		/// <summary>
@@ -379,18 +379,18 @@ namespace Xamarin.InsightsCore {
 				foreach (NetworkInfo i in networks) {
 					isConnected |= i.IsConnected;
 					isRoaming |= i.IsRoaming;
-					isWifi |= (i.Type == ConnectivityType.Wifi && i.IsConnected ? true : false);
+					isWifi |= i.Type == ConnectivityType.Wifi && i.IsConnected;
 				}
 				
-				if (isWifi == true) {
+				if (isWifi) {
 					return "wifi";
 				}
 				
-				else if (isRoaming == true) {
+				else if (isRoaming) {
 					return "roaming";
 				}
 			
-				else if (isConnected == false) {
+				else if (!isConnected) {
 					return "unknown";
 				}
 			
@@ -421,18 +421,18 @@ namespace Xamarin.InsightsCore {
 				foreach (NetworkInfo i in networks) {
 					isConnected |= i.IsConnected;
 					isRoaming |= i.IsRoaming;
-					isWifi |= (i.Type == ConnectivityType.Wifi && i.IsConnected ? true : false);
+					isWifi |= i.Type == ConnectivityType.Wifi && i.IsConnected;
 				}
 				
-				if (isWifi == true) {
+				if (isWifi) {
 					return FuzzyNetworkState.Unlimited;
 				}
 				
-				else if (isRoaming == true) {
+				else if (isRoaming) {
 					return FuzzyNetworkState.Expensive;
 				}
 			
-				else if (isConnected == true) {
+				else if (isConnected) {
 					return FuzzyNetworkState.Limited;
 				}
 			} catch {
@@ -693,15 +693,15 @@ namespace Xamarin.InsightsCore {
 		static Log GetLogFromDropBoxEntry (DropBoxManager.Entry entry)
 		{
 			var text = entry.GetText (512 * 256);
-			if ((text != null)) {
+			if (text != null) {
 				return new Log (entry.Tag, entry.TimeMillis, text, false);
 			}
 			var inputStream = entry.InputStream;
 			var bytes = new byte[0];
 			try {
-				if ((inputStream != null)) {
+				if (inputStream != null) {
 					var buffer = new List<byte[]> ();
-					var bytesRead = new int ();
+					var bytesRead = 0;
 					while (bytesRead < (512 * 1024)) {
 					    byte[] block = new byte[10024];
 					    var read = inputStream.Read (block, 0, block.Length);
@@ -713,7 +713,7 @@ namespace Xamarin.InsightsCore {
 							buffer.Add (block);
 						}
 					}
-					if ((buffer.Count > 0)) {
+					if (buffer.Count > 0) {
 						bytes = new byte[bytesRead];
 						using (var memoryStream = new System.IO.MemoryStream (bytes)) {
 							foreach (var block in buffer) {
@@ -725,7 +725,7 @@ namespace Xamarin.InsightsCore {
 			} catch (Java.Lang.Exception ex) {
 			} finally {
 				// The entry stream is closed whether reading succeeded or threw.
-				if ((inputStream != null)) {
+				if (inputStream != null) {
 					inputStream.Close ();
 				}
 			}
@@ -743,7 +743,7 @@ namespace Xamarin.InsightsCore {
 		{
 			try {
 				var dropbox = context.GetSystemService (global::Android.Content.Context.DropboxService) as DropBoxManager;
-				if ((dropbox == null)) {
+				if (dropbox == null) {
 					return null;
 				}
 				var time = new global::Android.Text.Format.Time ();
