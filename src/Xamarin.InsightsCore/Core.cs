@@ -179,17 +179,17 @@ namespace Xamarin.InsightsCore
 			return string.Format ("{0}-{1}{2}", baseId, apiKey, suffix);
 		}
 
-		public void Initialize (string apikey, WebApi webApi, INetworkAvailability NetworkAvailability, IWebPoster webPoster)
+		public void Initialize (string apiKey, WebApi webApi, INetworkAvailability networkAvailability, IWebPoster webPoster)
 		{
 			// A second Initialize is ignored because a non-null WebApi marks the instance as
 			// initialized, so the first key stays in effect.
 			if (WebApi != null)
 				return;
 
-			apiKey = apikey;
+			this.apiKey = apiKey;
 			this.WebApi = webApi;
 
-			networkAvailability = NetworkAvailability;
+			this.networkAvailability = networkAvailability;
 			communicationWorker = new CommunicationWorker (apiKey, networkAvailability, webPoster);
 
 			ClientDebugMode = (apiKey == Insights.DebugModeKey);
